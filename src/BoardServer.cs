@@ -56,7 +56,13 @@ internal sealed class BoardServer : IDisposable {
                 Send(response, 400, "text/plain", Encoding.UTF8.GetBytes("not JSON"));
                 return;
             }
-            File.WriteAllText(dataFile, body, new UTF8Encoding(false));
+            try {
+                File.WriteAllText(dataFile, body, new UTF8Encoding(false));
+            } catch (Exception error) when (error is IOException || error is UnauthorizedAccessException) {
+                // Said as a failure, so the page never takes it for a saved board.
+                Send(response, 500, "text/plain", Encoding.UTF8.GetBytes(error.Message));
+                return;
+            }
             Send(response, 204, null, new byte[0]);
         } else {
             // Only files lying directly in the page folder are served, never a path below or above it.

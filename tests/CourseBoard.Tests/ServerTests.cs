@@ -50,6 +50,13 @@ public sealed class ServerTests : IDisposable {
         Assert.Equal("{\"pending\":[]}", File.ReadAllText(Path.Combine(folder, "board.json")));
     }
 
+    [Fact]
+    public void SaysSoWhenTheFileCannotBeWritten() {
+        string answer;
+        Directory.CreateDirectory(Path.Combine(folder, "board.json"));
+        Assert.Equal(500, Send("PUT", "/api/board", "{}", out answer));
+    }
+
     [Theory]
     [InlineData("GET", "/missing.js")]
     [InlineData("GET", "/..%2FCourseBoard.exe")]
