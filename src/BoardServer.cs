@@ -68,7 +68,7 @@ internal sealed class BoardServer : IDisposable {
             // Only files lying directly in the page folder are served, never a path below or above it.
             string name = path == "/" ? "index.html" : Uri.UnescapeDataString(path.Substring(1));
             string file = Path.Combine(pageFolder, name);
-            if (request.HttpMethod != "GET" || name != Path.GetFileName(name) || name.StartsWith(".") || !File.Exists(file)) {
+            if (request.HttpMethod != "GET" || name != Path.GetFileName(name) || !File.Exists(file)) {
                 Send(response, 404, "text/plain", Encoding.UTF8.GetBytes("not found"));
                 return;
             }
