@@ -75,11 +75,12 @@ function drawCalendar() {
     const grid = byId('calendar-grid');
     grid.replaceChildren(...days.map(day => element('div', 'calendar-head', day.slice(1))));
     for (let blank = (new Date(year, month, 1).getDay() + 6) % 7; blank > 0; blank--) grid.append(element('div'));
+    const pending = pendingSorted();
     const prefix = year + '-' + String(month + 1).padStart(2, '0') + '-';
     for (let day = 1; day <= new Date(year, month + 1, 0).getDate(); day++) {
         const cell = element('div', 'calendar-day' + (day === now.getDate() ? ' today' : ''));
         cell.append(element('b', null, day));
-        for (const item of pendingSorted()) {
+        for (const item of pending) {
             if (String(item.due).slice(0, 10) === prefix + String(day).padStart(2, '0')) cell.append(element('span', 'calendar-due', item.title));
         }
         grid.append(cell);
