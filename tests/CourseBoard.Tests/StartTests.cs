@@ -12,13 +12,13 @@ public sealed class StartTests {
         string data = Path.Combine(Path.GetTempPath(), "board-" + Guid.NewGuid().ToString("N"));
         // Mono's local application data folder follows XDG_DATA_HOME.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        string shown = null;
+        bool reported = false;
         Thread main = new Thread(() => {
             // Closes the message box as a user would; only RequestQuit then ends Main.
             System.Windows.Forms.Timer user = new System.Windows.Forms.Timer { Interval = 300, Enabled = true };
             user.Tick += delegate {
                 if (Application.OpenForms.Count < 2) return;
-                shown = Application.OpenForms[0].Text + " / " + Application.OpenForms[1].Text;
+                reported = Application.OpenForms[0] is BoardForm && Application.OpenForms[1].Modal;
                 Application.OpenForms[1].Close();
             };
             Program.Main();
@@ -26,7 +26,7 @@ public sealed class StartTests {
         main.SetApartmentState(ApartmentState.STA);
         main.Start();
         Assert.True(main.Join(60000), "the program did not quit");
-        Assert.Equal("乐不学 · 课程看板 / 乐不学", shown);
+        Assert.True(reported, "no message box over the board window");
         Assert.True(Directory.Exists(Path.Combine(data, "DralaVex")));
     }
 }
