@@ -2,6 +2,8 @@
 // Draws the board from /api/board and talks to the window (BoardForm) through chrome.webview.
 const days = ['周一', '周二', '周三', '周四', '周五', '周六', '周日'];
 const byId = id => document.getElementById(id);
+// Present only inside the board window.
+const webview = window.chrome && window.chrome.webview;
 let board = {};
 
 // Every list of the board data may be missing.
@@ -173,7 +175,6 @@ byId('board-save').addEventListener('click', async () => {
 
 // The window checks the link, copies the password, opens the link and answers with the result.
 byId('update-download').addEventListener('click', () => {
-    const webview = window.chrome && window.chrome.webview;
     if (!webview) {
         setStatus('请在看板窗口中下载更新');
         return;
@@ -182,8 +183,8 @@ byId('update-download').addEventListener('click', () => {
     setStatus('正在打开更新下载链接…');
 });
 
-if (window.chrome && window.chrome.webview) {
-    window.chrome.webview.addEventListener('message', event => {
+if (webview) {
+    webview.addEventListener('message', event => {
         const result = event.data;
         if (!result || result.type !== 'update-download-result') return;
         const password = board && board.update && board.update.password;
