@@ -42,7 +42,7 @@ try {
     } else if (job === 'views') {
         await page.click('[data-view=pending]');
         assert.ok(await page.isHidden('#timetable-panel'));
-        assert.deepEqual(await texts('.feed-row strong'), board.pending.slice().sort((a, b) => a.due < b.due ? -1 : 1).map(item => item.title));
+        assert.deepEqual(await texts('.feed-row strong'), board.pending.slice().sort((a, b) => (a.due || '~') < (b.due || '~') ? -1 : 1).map(item => item.title));
         const row = page.locator('.feed-row', { hasText: board.pending[0].title });
         await row.click();
         assert.equal(await row.locator('.feed-detail a').getAttribute('href'), board.pending[0].url);
